@@ -1,6 +1,8 @@
 using System;
 
 namespace Updater {
+    public enum LaunchDecision { NoAts, AlreadyRunning, Started, StartFailed, Timeout }
+
     public class LaunchOutcome {
         public LaunchDecision Decision;
         /// <summary>Null when nothing went wrong; otherwise a message for the user.</summary>

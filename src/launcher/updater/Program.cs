@@ -7,7 +7,7 @@ using System.Windows.Forms;
 namespace Updater {
 
     static class Program {
-        public const string BaseUrl = "https://game-updates.example/update/";
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("UPDATER_BASE_URL") ?? "https://game-updates.example/update/";
         public const string LauncherName = "ValnoVik.exe";
         public const string AtsDirName = "ATS";
         public const string AtsExeName = "ATS_GUI.exe";
