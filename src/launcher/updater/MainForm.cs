@@ -4,9 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -79,7 +77,7 @@ namespace Updater {
             Task.Run(() => {
                 try {
                     string text;
-                    using (var wc = new WebClient { Encoding = Encoding.UTF8 }) text = wc.DownloadString(Program.BaseUrl + "news.txt");
+                    using (var wc = UpdateCore.NewClient()) text = wc.DownloadString(Program.BaseUrl + "news.txt");
                     var items = new List<NewsItem>();
                     foreach (var raw in text.Split('\n')) {
                         string line = raw.Trim();

@@ -37,7 +37,7 @@ namespace Updater {
             }
         }
 
-        private static WebClient NewClient() {
+        internal static WebClient NewClient() {
             var wc = new WebClient { Encoding = Encoding.UTF8 };
             wc.Headers[HttpRequestHeader.CacheControl] = "no-cache"; // bypass CDN cache for fresh builds
             return wc;
