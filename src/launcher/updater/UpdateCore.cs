@@ -141,7 +141,7 @@ namespace Updater {
         private static void Pace(CancellationToken ct) {
             int wait;
             lock (PaceLock) {
-                var due = _lastRequest.AddMilliseconds(90);
+                var due = _lastRequest.AddMilliseconds(MinRequestIntervalMs);
                 var now = DateTime.UtcNow;
                 wait = due > now ? (int)(due - now).TotalMilliseconds : 0;
                 _lastRequest = now.AddMilliseconds(wait);
